@@ -7,7 +7,7 @@ public enum ServerToClientId : ushort
     playerSpawned,
     playerMovement,
     playerStatus,
-    Explosions,
+    explosion,
     processedInput,
-    TracerRequest,
+    tracerRequest,
 }
