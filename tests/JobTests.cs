@@ -305,6 +305,7 @@ public class JobTests : IDisposable
         Assert.Equal(5, Tag.FirstOrderInterceptTime(10, new Vector3(100, 0, 0), new Vector3(-10, 0, 0)), 3);
         Assert.Equal(0, Tag.FirstOrderInterceptTime(10, new Vector3(100, 0, 0), new Vector3(10, 0, 0)));
         Assert.Equal(10, Tag.FirstOrderInterceptTime(Mathf.Sqrt(10), new Vector3(10, 0, 0), new Vector3(0, 3, 0)), 3);
+        Assert.Equal(10f / 3, Tag.FirstOrderInterceptTime(10, new Vector3(100, 0, 0), new Vector3(-20, 0, 0)), 3);
         Assert.Equal(0, Tag.FirstOrderInterceptTime(1, new Vector3(10, 0, 0), new Vector3(0, 20, 0)));
     }
 }
