@@ -52,6 +52,7 @@ public class PlayerController : MonoBehaviour
     private float PitchStored, PitchErrorLast;
     private float RollStored, RollErrorLast;
     private float YawStored, YawIntegrationStored, YawErrorLast;
+    private float ScrollStored;
     void Start()
     {
         inputs = new float[5];
@@ -130,6 +131,11 @@ public class PlayerController : MonoBehaviour
         return p + i + d;
     }
 
+    private void Update()
+    {
+        ScrollStored += Input.mouseScrollDelta.y;
+    }
+
     private void FixedUpdate()
     {
         rollOverride = false;
@@ -164,8 +170,9 @@ public class PlayerController : MonoBehaviour
         inputY = pitchOverride ? inputPitch : pitch;
         inputX = rollOverride ? inputRoll : roll;
 
-        // Each scroll notch changes throttle by 0.05, and the result is clamped to 0..1.
-        Throttle += Input.mouseScrollDelta.y * 5 / 100;
+        // Each scroll notch since the last step changes throttle by 0.05, and the result is clamped to 0..1.
+        Throttle += ScrollStored * 5 / 100;
+        ScrollStored = 0;
         Throttle = Mathf.Clamp(Throttle, 0f, 1f);
 
         var mbtn0 = Input.GetMouseButton(0);

@@ -223,10 +223,17 @@ public class JobTests : IDisposable
         Keys("key Vertical 0.3");
         Assert.Equal((-0.2f, 0.3f, -0.2f), (controller.inputX, controller.inputY, controller.inputYaw));
         Keys("key Vertical 0", "key Horizontal -0.3", "scroll 3");
+        Frames(1);
         Assert.Equal((-0.3f, 1f), (controller.inputX, controller.Throttle));
         Assert.True(controller.inputYaw > 0.5f);
         Keys("scroll -30");
+        Frames(1);
         Assert.Equal(0, controller.Throttle);
+        Input.mouseScrollDelta = new Vector2(0, 1);
+        Application.RunFrame(0.04f);
+        Input.mouseScrollDelta = default;
+        Frames(1);
+        Assert.Equal(0.05f, controller.Throttle);
     }
 
     [Fact]

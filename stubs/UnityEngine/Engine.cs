@@ -183,17 +183,25 @@ namespace UnityEngine
 
     public static class Application
     {
-        // Start once, then FixedUpdate, then Update, for each enabled behaviour of an active object.
+        const float FixedStep = 0.02f;
+        static float fixedTime;
+
+        // Start once, then FixedUpdate for each whole 0.02 s step the frame's time reaches, then
+        // Update, for each enabled behaviour of an active object.
         public static void RunFrame(float deltaTime)
         {
-            Time.deltaTime = deltaTime;
-            foreach (var step in new[] { "Start", "FixedUpdate", "Update" })
+            int fixedSteps = 0;
+            for (fixedTime += deltaTime; fixedTime >= FixedStep; fixedTime -= FixedStep) fixedSteps++;
+            foreach (var step in new[] { "Start" }.Concat(Enumerable.Repeat("FixedUpdate", fixedSteps)).Append("Update"))
+            {
+                Time.deltaTime = step == "FixedUpdate" ? FixedStep : deltaTime;
                 foreach (var behaviour in Behaviours())
                     if (!behaviour.destroyed && behaviour.enabled && behaviour.gameObject.activeInHierarchy && behaviour.started == (step != "Start"))
                     {
                         behaviour.started = true;
                         Call(behaviour, step);
                     }
+            }
         }
 
         public static void Quit()
