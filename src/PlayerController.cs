@@ -175,8 +175,7 @@ public class PlayerController : MonoBehaviour
         ScrollStored = 0;
         Throttle = Mathf.Clamp(Throttle, 0f, 1f);
 
-        var mbtn0 = Input.GetMouseButton(0);
-        if (mbtn0)
+        if (Input.GetMouseButton(0))
         {
             IsShooting = 1;
         }
