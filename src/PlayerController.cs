@@ -80,8 +80,8 @@ public class PlayerController : MonoBehaviour
         // Roll blends from levelling the wings (horizonBank) to banking toward the target as the
         // angle off the nose grows. At 5 degrees with aggressiveTurnAngle 10 the weight is 0.5,
         // and from 10 degrees on it banks fully toward the target.
-        float finalRoll = Mathf.InverseLerp(0.0f, aggressiveTurnAngle, angleOffTarget); ;
-        roll = Mathf.Lerp(RollStored, Mathf.Clamp(RollPID(Time.deltaTime, RollStored, Mathf.Lerp(horizonBank, angleToBank, finalRoll), rPG, rDG),-1f,1f), 0.1f);
+        float bankWeight = Mathf.InverseLerp(0.0f, aggressiveTurnAngle, angleOffTarget);
+        roll = Mathf.Lerp(RollStored, Mathf.Clamp(RollPID(Time.deltaTime, RollStored, Mathf.Lerp(horizonBank, angleToBank, bankWeight), rPG, rDG),-1f,1f), 0.1f);
         RollStored = roll;
     }
 
