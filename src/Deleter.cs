@@ -11,7 +11,7 @@ public class Deleter : MonoBehaviour
     {
         _time += Time.deltaTime;
         if (_time > time) {
-            Destroy(transform.gameObject);
+            Destroy(gameObject);
         }
     }
 }
